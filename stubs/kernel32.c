@@ -4,8 +4,7 @@
 #include <sys/mman.h>
 #include <unistd.h>
 
-/* Windows page protections and their Linux bits: 0x02 read, 0x04 read-write, 0x10 execute,
-   0x20 execute-read, 0x40 execute-read-write. */
+/* Windows page protections and their Linux bits. */
 static const struct { uint32_t windows; int posix; } Protections[] = {
     {0x01, PROT_NONE}, {0x02, PROT_READ}, {0x04, PROT_READ | PROT_WRITE}, {0x10, PROT_EXEC},
     {0x20, PROT_READ | PROT_EXEC}, {0x40, PROT_READ | PROT_WRITE | PROT_EXEC}};
@@ -40,7 +39,7 @@ int VirtualProtect(void *address, size_t size, uint32_t protect, uint32_t *old)
 
 int FlushInstructionCache(void *process, void *address, size_t size)
 {
-    /* x86-64 keeps its instruction cache coherent; this flushes what other CPUs need. */
+    /* A no-op on x86-64, whose instruction cache follows writes; kept for other CPUs. */
     __builtin___clear_cache((char *)address, (char *)address + size);
     return 1;
 }

@@ -9,8 +9,8 @@ namespace Tests
 {
     public class AiSearchTests
     {
-        // 7 wide, all land, a tree of kind 5 in the middle: the game's first fit takes the middle,
-        // the fast search, which may not clear the tree, the next tile of the spiral.
+        // A tree of kind 5 in the middle: the game's first fit takes the middle, the fast search,
+        // which may not clear it, the next tile of the spiral.
         static Island Wooded(out IslandGrid grid)
         {
             grid = Grid(7, 3, seed: 7);
