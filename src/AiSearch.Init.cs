@@ -38,11 +38,13 @@ namespace MelsaNex.Optimization
                 .GetValue(null)!;
             _function = *(nint*)info;
             Marshal.Copy(_function, Original, 0, Original.Length);
-            Write(Jump());
+            Write(JumpToSearch);
             _patched = true;
         }
 
         // mov rax, Search; jmp rax: x64 code, as the game is.
+        static readonly byte[] JumpToSearch = Jump();
+
         static unsafe byte[] Jump()
         {
             var code = new byte[12];
@@ -66,7 +68,7 @@ namespace MelsaNex.Optimization
             }
             finally
             {
-                Write(Jump());
+                Write(JumpToSearch);
             }
         }
 
