@@ -65,9 +65,10 @@ namespace MelsaNex.Optimization
 
         internal static bool TurnPrefix(BuildData data)
         {
-            // Returns before the fields are reset. The turn's build step is skipped.
+            // Without a hammer the game skips its own build step, so no square is worked out; the
+            // turn still runs.
             if (!HasHammer(data))
-                return false;
+                return true;
 
             // Cleared first, so an early return or an exception never leaves a limit from an
             // earlier turn.
@@ -120,7 +121,7 @@ namespace MelsaNex.Optimization
             return true;
         }
 
-        // Without a hammer in storage the turn's build step is skipped.
+        // Without a hammer in storage the game skips the turn's build step.
         static bool HasHammer(BuildData data)
         {
             try

@@ -45,12 +45,12 @@ namespace Tests
         }
 
         [Fact]
-        public void NoHammerSkipsTheBuildStep()
+        public void NoHammerLeavesTheTurnToTheGame()
         {
             Start(GameSearch);
             var island = Island(Grid(101, 40), hammers: 0);
-            Assert.Equal(0, Turn(island, House));
-            Assert.Empty(island.grid.Buildings);
+            Assert.Equal(101 * 101, Turn(island, House));
+            Assert.Single(island.grid.Buildings);
         }
 
         [Fact]
