@@ -116,9 +116,9 @@ namespace MelsaNex.Optimization
                 // Each building's id to its type, from the grid's array of buildings.
                 _buildingTypes = new Dictionary<int, nint>();
                 byte* list = *(byte**)(Grid + GridList);
-                for (int i = 0; list != null && i < *(int*)(list + TypeLocal); i++)
+                for (int i = 0; list != null && i < *(int*)(list + ArrayLength); i++)
                 {
-                    byte* building = ((byte**)(list + TypeLocalWater))[i];
+                    byte* building = ((byte**)(list + ArrayItems))[i];
                     _buildingTypes[*(int*)(building + BuildingNumber)] = *(nint*)(building + BuildingKind);
                 }
 

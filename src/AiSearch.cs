@@ -29,6 +29,10 @@ namespace MelsaNex.Optimization
         const int TypeHealth = 0x80;
         const int DataToolCost = 0xb8;
 
+        // A native array's length, then its items.
+        const int ArrayLength = 0x18;
+        const int ArrayItems = 0x20;
+
         // Nature of a tile: 4: flowers, no cost.
         const int NatureFlower = 4;
 
@@ -161,7 +165,7 @@ namespace MelsaNex.Optimization
         {
             return *r == 0
                 ? "none"
-                : $"({*(int*)(r + 0x10)},{*(int*)(r + 0x14)}) rot {*(int*)(r + TypeLocal)} cost {*(int*)(r + 0x30)}/{*(int*)(r + 0x34)}/{*(int*)(r + 0x38)}/{*(int*)(r + 0x3c)}/{*(int*)(r + 0x40)}";
+                : $"({*(int*)(r + 0x10)},{*(int*)(r + 0x14)}) rot {*(int*)(r + 0x18)} cost {*(int*)(r + 0x30)}/{*(int*)(r + 0x34)}/{*(int*)(r + 0x38)}/{*(int*)(r + 0x3c)}/{*(int*)(r + 0x40)}";
         }
 
         static readonly byte[] Original = new byte[12];
@@ -224,11 +228,11 @@ namespace MelsaNex.Optimization
                 // The array holds length (x, y) pairs, so the result has 2*length ints.
                 if (array == 0) return Array.Empty<int>();
 
-                int length = *(int*)((byte*)array + TypeLocal);
+                int length = *(int*)((byte*)array + ArrayLength);
                 int[] result = new int[length * 2];
                 fixed (int* d = result)
                 {
-                    var source = (int*)((byte*)array + TypeLocalWater);
+                    var source = (int*)((byte*)array + ArrayItems);
                     for (int i = 0; i < length * 2; i++) d[i] = source[i];
                 }
 
@@ -361,9 +365,9 @@ namespace MelsaNex.Optimization
                 *(nint*)(ret + 8) = _type;
                 *(int*)(ret + 0x10) = bx;
                 *(int*)(ret + 0x14) = by;
-                *(int*)(ret + TypeLocal) = bo;
+                *(int*)(ret + 0x18) = bo;
                 *(int*)(ret + 0x1c) = 0;
-                *(nint*)(ret + TypeLocalWater) = 0;
+                *(nint*)(ret + 0x20) = 0;
                 *(int*)(ret + 0x28) = _health;
                 *(int*)(ret + 0x2c) = 0;
                 // Eight cost ints from 0x30 fill the result up to byte 80.
