@@ -110,7 +110,7 @@ namespace MelsaNex.Optimization
                 _proxKind = *(int*)(t + TypeProx);
                 _hasProx = _proxKind != 0;
                 _proxNature = *(int*)(t + TypeProxNature);
-                _amplified = *(nint*)(t + TypeProxType);
+                _proxType = *(nint*)(t + TypeProxType);
                 _isWonder = wonder != 0;
 
                 // Each building's id to its type, from the grid's array of buildings.
@@ -167,7 +167,7 @@ namespace MelsaNex.Optimization
                             if (_footSet.Contains(around) || !_proxSet.Add(around)) continue;
 
                             if (_proxKind == ProxBuilding
-                                    ? _buildingTypes.TryGetValue(BuildingId(nx, ny), out nint kind) && kind == _amplified
+                                    ? _buildingTypes.TryGetValue(BuildingId(nx, ny), out nint kind) && kind == _proxType
                                     : Nature(nx, ny) == _proxNature)
                                 count++;
                         }

@@ -198,7 +198,7 @@ namespace MelsaNex.Optimization
             Layer _remains;
             Layer _nature;
             nint _type;
-            nint _amplified;
+            nint _proxType;
             int[] _local;
             int[] _water;
             bool _anchorInWater;
@@ -247,9 +247,9 @@ namespace MelsaNex.Optimization
 
             int Ground(int x, int y)
             {
-                byte* location = _ground.At(x, y);
+                byte* place = _ground.At(x, y);
                 // Off-grid tiles read as ground 0.
-                return location != null ? *(int*)location : 0;
+                return place != null ? *(int*)place : 0;
             }
 
             bool HasBuilding(int x, int y)
@@ -260,8 +260,8 @@ namespace MelsaNex.Optimization
 
             int BuildingId(int x, int y)
             {
-                byte* taken = _buildings.At(x, y);
-                return taken == null || *taken == 0 ? -1 : *(int*)(taken + 4);
+                byte* place = _buildings.At(x, y);
+                return place == null || *place == 0 ? -1 : *(int*)(place + 4);
             }
 
             bool HasRemains(int x, int y)
@@ -282,7 +282,7 @@ namespace MelsaNex.Optimization
                 int border = (Math.Max(_sizeX, _sizeY) - 1) / 2;
                 int startX = border, startY = border;
                 bool found = false;
-                int best = 0, bx = 0, by = 0, bo = 0;
+                int best = 0, bestX = 0, bestY = 0, bestRotation = 0;
 
                 // This walks the same spiral order as the game. Each leg runs one step right, one
                 // down, two left, two up, three right, and so on. The leg grows after two turns,
@@ -340,9 +340,9 @@ namespace MelsaNex.Optimization
                                 {
                                     found = true;
                                     best = count;
-                                    bx = x;
-                                    by = y;
-                                    bo = rotation;
+                                    bestX = x;
+                                    bestY = y;
+                                    bestRotation = rotation;
                                     Array.Copy(_cost, _bestCost, 8);
                                 }
 
@@ -363,9 +363,9 @@ namespace MelsaNex.Optimization
 
                 ret[0] = 1;
                 *(nint*)(ret + 8) = _type;
-                *(int*)(ret + 0x10) = bx;
-                *(int*)(ret + 0x14) = by;
-                *(int*)(ret + 0x18) = bo;
+                *(int*)(ret + 0x10) = bestX;
+                *(int*)(ret + 0x14) = bestY;
+                *(int*)(ret + 0x18) = bestRotation;
                 *(int*)(ret + 0x1c) = 0;
                 *(nint*)(ret + 0x20) = 0;
                 *(int*)(ret + 0x28) = _health;
