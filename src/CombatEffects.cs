@@ -38,10 +38,10 @@ namespace MelsaNex.Optimization
         // Each unit updates on its own frame of every n, spread by its address.
         internal static bool UnitUpdatePrefix(object __instance)
         {
-            int noise = Options.UnitUpdateEvery.Value;
-            // noise is above 1 whenever this runs. The uint cast keeps the remainder non-negative.
+            int n = Options.UnitUpdateEvery.Value;
+            // n is above 1 whenever this runs. The uint cast keeps the remainder non-negative.
             // For example, with n = 3, frame 10 and address part 2, the sum 12 updates this frame.
-            return ((uint)(Time.frameCount + (int)(Mem.PtrOf(__instance) >> 5))) % (uint)noise == 0u;
+            return ((uint)(Time.frameCount + (int)(Mem.PtrOf(__instance) >> 5))) % (uint)n == 0u;
         }
     }
 }
